@@ -1,0 +1,13 @@
+/*
+ * A service reply that holds only a message text.
+ */
+using Newtonsoft.Json;
+
+namespace Common.Models
+{
+    public class RestServiceResponse
+    {
+        [JsonProperty("message")]
+        public string Message { get; set; }
+    }
+}
