@@ -40,7 +40,7 @@ namespace CardMgmt
         /// <summary>
         /// Logger instance for logging messages of the CardMgmtManager
         /// </summary>
-        private static readonly Logger Log = LogManager.GetCurrentClassLogger();
+        private static readonly NLog.Logger Log = LogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Mutex object for locking purposes
@@ -585,7 +585,7 @@ namespace CardMgmt
                             {
                                 ReaderId = reader,
                                 HasToken = false,
-                                Type = ReaderType.Normal
+                                Type = ReaderType.SithsCard
                             });
                         }
                         
@@ -597,7 +597,7 @@ namespace CardMgmt
                             {
                                 ReaderId = reader,
                                 HasToken = false,
-                                Type = ReaderType.Normal
+                                Type = ReaderType.SithsCard
                             });
                         }
 
@@ -613,7 +613,7 @@ namespace CardMgmt
                             {
                                 ReaderId = cardEvent.ReaderName,
                                 HasToken = true,
-                                Type = ReaderType.Normal
+                                Type = ReaderType.SithsCard
                             });
                         }
                         else if (cardEvent.State == PCSC.SCRState.Empty)
@@ -622,7 +622,7 @@ namespace CardMgmt
                             {
                                 ReaderId = cardEvent.ReaderName,
                                 HasToken = false,
-                                Type = ReaderType.Normal
+                                Type = ReaderType.SithsCard
                             });
                         }
 
@@ -647,6 +647,31 @@ namespace CardMgmt
                     Log.Error("An error occurred during TokenChange event: {0}", e.Message);
                 }
             }); 
+        }
+
+        /// <summary>
+        /// The service's answer to the connect request: a ConnectResp is only logged, an Error
+        /// message goes to the error handler as a CardMgmtServiceException.
+        /// </summary>
+        private void ProcessAuthenticationResponse(object sender, Message message)
+        {
+            try
+            {
+                if (message.Header.Type == MessageType.Error)
+                {
+                    var error = message.GetBody<ErrorInfo>();
+                    Log.Error("Card management service refused the connection: {0} {1}", error.Name, error.DetailedMessage);
+                    InvokeErrorHandler(new CardMgmtServiceException(error));
+                }
+                else
+                {
+                    Log.Info("Authentication response received: {0}", message.Header.Name);
+                }
+            }
+            catch (Exception e)
+            {
+                Log.Error("Error while processing authentication response: {0}", e.Message);
+            }
         }
 
         /// <summary>
