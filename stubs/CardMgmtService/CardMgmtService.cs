@@ -1,6 +1,7 @@
 /*
  * Stand-in for the card management service, a server that can't be had here. It speaks STOMP over
- * a WebSocketSharp server: it keeps subscriptions and routes SEND frames to them as MESSAGE
+ * WebSockets served by HttpListener (WebSocketSharp's server drops connections whose first frame
+ * arrives while it opens them, on this runtime): it keeps subscriptions and routes SEND frames to them as MESSAGE
  * frames, checks a client's signed ConnectReq and verifies the session with a
  * ConnectionVerifiedReq, sends the requests it is asked to, and reports every response, error and
  * event that comes back. For the certificate and PUK steps it plays the service's side for real:
@@ -10,8 +11,13 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.WebSockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using CardMgmt;
 using CardMgmt.Models;
 using CardMgmt.Models.Enums;
@@ -29,8 +35,6 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
-using WebSocketSharp;
-using WebSocketSharp.Server;
 
 namespace CardMgmtService
 {
@@ -38,7 +42,9 @@ namespace CardMgmtService
     {
         public const string ServicePath = "/cardmgmt";
 
-        private readonly WebSocketServer server;
+        private readonly HttpListener listener = new HttpListener();
+
+        private readonly ConcurrentDictionary<StompSession, bool> sessions = new ConcurrentDictionary<StompSession, bool>();
 
         private readonly ConnectionModeType mode;
 
@@ -83,15 +89,44 @@ namespace CardMgmtService
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
             caKey = generator.GenerateKeyPair();
 
-            server = new WebSocketServer(System.Net.IPAddress.Loopback, port, false);
-            server.Log.Output = (data, file) => { };
-            server.AddWebSocketService(ServicePath, () => new StompSession(this));
-            server.Start();
+            listener.Prefixes.Add($"http://localhost:{port}/");
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
         }
 
         public void Dispose()
         {
-            server.Stop();
+            foreach (var session in sessions.Keys)
+                session.Close();
+            listener.Close();
+        }
+
+        private void Accept()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+
+                if (context.Request.Url.AbsolutePath != ServicePath || !context.Request.IsWebSocketRequest)
+                {
+                    context.Response.StatusCode = 404;
+                    context.Response.Close();
+                    continue;
+                }
+
+                var session = new StompSession(this, context);
+                sessions[session] = true;
+                Task.Run(session.Run);
+            }
         }
 
         /// <summary>
@@ -144,7 +179,7 @@ namespace CardMgmtService
         /// </summary>
         public void CloseUncleanly()
         {
-            clientSession?.Context.WebSocket.Close(CloseStatusCode.Abnormal);
+            clientSession?.Abort();
         }
 
         private void Subscribe(string destination, StompSession session, string id)
@@ -167,7 +202,7 @@ namespace CardMgmtService
                 return;
 
             lock (list)
-                foreach (var (session, id) in list.Where(subscription => subscription.Session.State == WebSocketState.Open))
+                foreach (var (session, id) in list.Where(subscription => subscription.Session.IsOpen))
                 {
                     session.SendFrame(new StompFrame("MESSAGE", new Dictionary<string, string>
                     {
@@ -257,23 +292,94 @@ namespace CardMgmtService
         /// <summary>
         /// One client connection: its STOMP frames in, MESSAGE frames out.
         /// </summary>
-        private class StompSession : WebSocketBehavior
+        private class StompSession
         {
             private readonly CardMgmtService service;
 
-            public StompSession(CardMgmtService service)
+            private readonly HttpListenerContext context;
+
+            private WebSocket webSocket;
+
+            public StompSession(CardMgmtService service, HttpListenerContext context)
             {
                 this.service = service;
+                this.context = context;
             }
+
+            public bool IsOpen => webSocket?.State == WebSocketState.Open;
 
             public void SendFrame(StompFrame frame)
             {
-                Send(frame.ToString());
+                lock (this)
+                    webSocket.SendAsync(Encoding.UTF8.GetBytes(frame.ToString()), WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
             }
 
-            protected override void OnMessage(MessageEventArgs e)
+            /// <summary>
+            /// Takes the client's frames one by one until the websocket closes.
+            /// </summary>
+            public async Task Run()
             {
-                var frame = StompFrame.Parse(e.Data);
+                var buffer = new byte[8192];
+                var text = new MemoryStream();
+                try
+                {
+                    webSocket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+                    while (webSocket.State == WebSocketState.Open)
+                    {
+                        var result = await webSocket.ReceiveAsync(buffer, CancellationToken.None);
+                        if (result.MessageType == WebSocketMessageType.Close)
+                        {
+                            if (webSocket.State == WebSocketState.CloseReceived)
+                                await webSocket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                            break;
+                        }
+
+                        text.Write(buffer, 0, result.Count);
+                        if (result.EndOfMessage)
+                        {
+                            OnMessage(Encoding.UTF8.GetString(text.ToArray()));
+                            text.SetLength(0);
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // The connection is gone.
+                }
+                finally
+                {
+                    service.Unsubscribe(this);
+                    service.sessions.TryRemove(this, out _);
+                }
+            }
+
+            /// <summary>
+            /// Starts the close handshake; the client's answer ends Run.
+            /// </summary>
+            public void Close()
+            {
+                try
+                {
+                    webSocket?.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "", CancellationToken.None).Wait(1000);
+                }
+                catch (Exception)
+                {
+                    // Already closed.
+                }
+            }
+
+            /// <summary>
+            /// Drops the connection without a close handshake.
+            /// </summary>
+            public void Abort()
+            {
+                webSocket?.Abort();
+                context.Response.Abort();
+            }
+
+            private void OnMessage(string data)
+            {
+                var frame = StompFrame.Parse(data);
                 if (frame == null)
                     return;
 
@@ -299,11 +405,6 @@ namespace CardMgmtService
                     Console.WriteLine($"Cannot handle {frame.Command} frame: {exc.Message}");
                     SendFrame(new StompFrame("ERROR", new Dictionary<string, string> { ["message"] = exc.Message }));
                 }
-            }
-
-            protected override void OnClose(CloseEventArgs e)
-            {
-                service.Unsubscribe(this);
             }
         }
     }
