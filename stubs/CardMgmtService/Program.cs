@@ -28,7 +28,7 @@ namespace CardMgmtService
             var port = args.Length > 0 ? int.Parse(args[0]) : 8088;
             var mode = args.Length > 1 ? Enum.Parse<ConnectionModeType>(args[1], true) : ConnectionModeType.Operator;
             using var service = new CardMgmtService(port, mode);
-            service.Received += (destination, message) => Console.WriteLine($"<- {destination}: {message.ToJson()}");
+            service.Received += (destination, message) => Console.WriteLine($"<- {message.Header.Name} {message.Header.Type} on {destination}: {message.ToJson()}");
 
             Console.WriteLine($"Card management stand-in service on ws://localhost:{port}{CardMgmtService.ServicePath} (mode {mode})");
             Console.WriteLine(Usage);
@@ -46,7 +46,7 @@ namespace CardMgmtService
                 {
                     var request = Run(service, words);
                     if (request != null)
-                        Console.WriteLine($"-> {request.ToJson()}");
+                        Console.WriteLine($"-> {request.Header.Name}: {request.ToJson()}");
                 }
                 catch (Exception e)
                 {
