@@ -23,7 +23,7 @@ namespace Security.Tests.CardMgmt
             listener.Stop();
             Service = new StandInService(port, mode);
             Service.Received += (destination, message) => received.Add((destination, message));
-            Url = $"ws://127.0.0.1:{port}{StandInService.ServicePath}";
+            Url = $"ws://localhost:{port}{StandInService.ServicePath}";
         }
 
         /// <summary>The next message with the given name, or null when none comes in time.</summary>
