@@ -1,8 +1,8 @@
 /*
  * Stand-in for the card management service, a server that can't be had here. It speaks STOMP over
  * WebSockets served by HttpListener (WebSocketSharp's server drops connections whose first frame
- * arrives while it opens them, on this runtime): it keeps subscriptions and routes SEND frames to them as MESSAGE
- * frames, checks a client's signed ConnectReq and verifies the session with a
+ * arrives while it opens them, on this runtime): it keeps subscriptions and routes SEND frames to
+ * them as MESSAGE frames, checks a client's signed ConnectReq and verifies the session with a
  * ConnectionVerifiedReq, sends the requests it is asked to, and reports every response, error and
  * event that comes back. For the certificate and PUK steps it plays the service's side for real:
  * it issues certificates for the CSRs it receives with its own CA key, checks signed challenges
@@ -90,7 +90,6 @@ namespace CardMgmtService
             caKey = generator.GenerateKeyPair();
 
             listener.Prefixes.Add($"http://localhost:{port}/");
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
         }
