@@ -114,8 +114,8 @@ namespace CardMgmt.Processors
                             throw new RequestException(ErrorNameType.ClientError, $"The certificate is not on token {delete.TokenId}");
                         return MessageUtils.CreateDelCertResp(ToTokenInfo(card), id);
                     case MessageNameType.ReAuthenticateReq:
-                        card = TokenManager.Instance.Readers.Values.FirstOrDefault(c => c != null)
-                               ?? throw new RequestException(ErrorNameType.TokenNotFound, "No token present");
+                        card = TokenManager.Instance.Readers.Values.FirstOrDefault(c => c != null && c.Activated && c.Keys.Any(k => k.Certificates.Count > 0))
+                               ?? throw new RequestException(ErrorNameType.TokenNotFound, "No activated token with a certificate present");
                         VerifyPin(card);
                         key = CertifiedKey(card);
                         var signature = card.Sign(key, Encoding.UTF8.GetBytes(message.GetBody<ReAuthenticateReq>().Challenge));

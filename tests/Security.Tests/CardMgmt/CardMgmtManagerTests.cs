@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using CardMgmt;
 using CardMgmt.Models;
 using CardMgmt.Models.Enums;
 using CardMgmt.Models.Messages.Internal;
@@ -81,6 +82,21 @@ namespace Security.Tests.CardMgmt
             Assert.True(inserted.HasToken);
             Assert.Equal(ReaderType.SithsCard, inserted.Type);
             TokenManager.Instance.DetachReader("Events reader");
+            fixture.Manager.Disconnect();
+        }
+
+        [Fact]
+        public void LateResponseSentThroughTheMessengerReachesTheService()
+        {
+            using var service = new TestService();
+            fixture.Connect(service);
+            service.Next(MessageNameType.ConnectionVerifiedResp);
+
+            WeakReferenceMessenger.Default.Send(MessageUtils.CreateCloseResp("some-request-id"));
+
+            var (destination, message) = service.Next(MessageNameType.CloseResp);
+            Assert.Equal($"{CardMgmtManager.OutgoingResponseTopic}/{service.Service.Nonce}/some-request-id", destination);
+            Assert.Equal("some-request-id", message.Header.ResponseId);
             fixture.Manager.Disconnect();
         }
 

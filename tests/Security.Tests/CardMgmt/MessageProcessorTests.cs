@@ -42,6 +42,7 @@ namespace Security.Tests.CardMgmt
         public void Dispose()
         {
             TokenManager.Instance.DetachReader(Reader);
+            TokenManager.Instance.DetachReader("Inactive reader");
         }
 
         /// <summary>The reply to the request, checked to be its response.</summary>
@@ -118,7 +119,11 @@ namespace Security.Tests.CardMgmt
         [Fact]
         public void ChallengeIsSignedWithTheCardsCertificate()
         {
+            TokenManager.Instance.AttachReader("Inactive reader");
+            TokenManager.Instance.InsertCard("Inactive reader", new SoftCard("inactive-token", null, "87654321"));
             var signed = Reply<SignedChallengeInfo>(MessageUtils.CreateReAuthenticateReq("challenge-42"));
+
+            Assert.Equal(card.Keys[0].Certificates[0], signed.Certificate);
 
             var verifier = SignerUtilities.GetSigner("SHA256WithRSA");
             verifier.Init(false, new X509CertificateParser().ReadCertificate(signed.Certificate).GetPublicKey());
