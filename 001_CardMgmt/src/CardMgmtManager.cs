@@ -321,6 +321,10 @@ namespace CardMgmt
             catch (Exception e)
             {
                 Log.Error("Error while connecting to card management service: {0}", e.Message);
+                // Disconnect disposes the client only of a connected session, so this attempt's
+                // client is disposed here.
+                stompClient?.Dispose();
+                stompClient = null;
                 return false;
             }
         }
@@ -444,11 +448,12 @@ namespace CardMgmt
 
         private void HandleClose(CloseEventArgs args)
         {
-            // A requested close or a clean close ends here; only an unclean, unrequested close
-            // leads to retries.
+            // A requested close or a clean close ends the session here; only an unclean,
+            // unrequested close leads to retries.
             if (CloseConnectionRequested || args.WasClean)
             {
                 Log.Debug("Connection closed intentionally. No automatic reconnection will be performed (WasClean={0})", args.WasClean);
+                Disconnect(false, false);
                 return;
             }
 

@@ -86,7 +86,8 @@ namespace Common.Models
                             MaxLengthPin = Convert.ToInt32(claim.Value);
                             break;
                         case CreatedClaimType:
-                            Created = new DateTime(Convert.ToInt64(claim.Value));
+                            // Milliseconds since 1970, as CreateSignedToken writes them.
+                            Created = new DateTime(1970, 1, 1).AddMilliseconds(Convert.ToInt64(claim.Value));
                             break;
                         case ClientActiveTimeoutClaimType:
                             // Goes through GetTimeSpan, which throws on text that does not parse,
@@ -227,9 +228,9 @@ namespace Common.Models
             return handler.WriteToken(token);
         }
 
-        private uint GetUnixTimeStamp(DateTime dateTime)
+        private long GetUnixTimeStamp(DateTime dateTime)
         {
-            return (uint)dateTime.Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds;
+            return (long)dateTime.Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds;
         }
 
         /// <summary>

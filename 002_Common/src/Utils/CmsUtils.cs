@@ -246,7 +246,11 @@ namespace Common.Utils
             var signedCms = new CmsSignedData(signedData);
             var signers = signedCms.GetSignerInfos().GetSigners();
             // Each signer is checked against the one given key, and the first failure throws, so
-            // all signers must belong to that key.
+            // all signers must belong to that key. Content with no signer is not verified.
+            if (signers.Count == 0)
+            {
+                throw new CmsException("CMS signature verification failed");
+            }
             foreach (SignerInformation signer in signers)
             {
                 if (!signer.Verify(publicKey))

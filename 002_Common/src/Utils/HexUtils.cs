@@ -62,8 +62,8 @@ namespace Common.Utils
                 // Without a mask this is an exact string comparison, so "0aff" and "0AFF" differ.
                 return data1 == data2;
             }
-            // All three strings must have the same length; otherwise the result is false.
-            if (data1 != null && data2 != null && data1.Length == data2.Length && data1.Length == mask.Length)
+            // All three strings must have the same, even length; otherwise the result is false.
+            if (data1 != null && data2 != null && data1.Length == data2.Length && data1.Length == mask.Length && data1.Length % 2 == 0)
             {
                 var bytes1 = FromHexString(data1);
                 var bytes2 = FromHexString(data2);

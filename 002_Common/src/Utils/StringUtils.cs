@@ -1,7 +1,7 @@
 /*
  * Helpers for SecureString comparison and character checks, plus digit tests and random digit
  * strings. ProcessSecureString is the core: it decodes a SecureString into an unmanaged BSTR and
- * copies the low byte of each UTF-16 character into a pinned byte array. It then runs a callback
+ * encodes its characters as UTF-8 into a pinned byte array. It then runs a callback
  * on that array and afterwards zeroes the array and frees the BSTR with zeroing.
  * IsSecureStringEqual and SecureStringContainsOnly do all their work inside such callbacks, so
  * plain copies of the secret exist only while the callback runs.
@@ -143,17 +143,17 @@ namespace Common.Utils
                 // Decrypt SecureString
                 ptr = Marshal.SecureStringToBSTR(s);
 
-                // Convert bytes from SecureString to byte array
-                var bytes = (byte*)ptr.ToPointer();
-                // The BSTR holds two bytes per character, little-endian on Windows. Reading index
-                // i * 2 takes each low byte, so "42" stored as 34 00 32 00 becomes {0x34, 0x32}.
-                b = new byte[s.Length];
+                // Convert characters from SecureString to UTF-8 bytes, one byte for each ASCII
+                // character, so "42" becomes {0x34, 0x32}, while other characters keep all their
+                // bits.
+                var chars = (char*)ptr.ToPointer();
+                b = new byte[Encoding.UTF8.GetByteCount(chars, s.Length)];
                 // Pinning stops the garbage collector from moving the array, so no stray copy of
                 // the secret is left behind before it is zeroed.
                 pinnedArray = GCHandle.Alloc(b, GCHandleType.Pinned);
-                for (int i = 0; i < b.Length; i++)
+                fixed (byte* bytes = b)
                 {
-                    b[i] = bytes[i * 2];
+                    Encoding.UTF8.GetBytes(chars, s.Length, bytes, b.Length);
                 }
 
                 return func(b);
@@ -202,13 +202,13 @@ namespace Common.Utils
                 // Decrypt SecureString
                 ptr = Marshal.SecureStringToBSTR(s);
 
-                // Convert bytes from SecureString to byte array
-                var bytes = (byte*)ptr.ToPointer();
-                b = new byte[s.Length];
+                // Convert characters from SecureString to UTF-8 bytes
+                var chars = (char*)ptr.ToPointer();
+                b = new byte[Encoding.UTF8.GetByteCount(chars, s.Length)];
                 pinnedArray = GCHandle.Alloc(b, GCHandleType.Pinned);
-                for (int i = 0; i < b.Length; i++)
+                fixed (byte* bytes = b)
                 {
-                    b[i] = bytes[i * 2];
+                    Encoding.UTF8.GetBytes(chars, s.Length, bytes, b.Length);
                 }
 
                 func(b);

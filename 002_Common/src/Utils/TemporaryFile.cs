@@ -60,6 +60,9 @@ namespace Common.Utils
             catch (Exception exc)
             {
                 Log.Error("Failed to create temporary file: {0}", exc.Message);
+                // A file that could not be written is removed, and the result is null.
+                temporaryFile?.Dispose();
+                temporaryFile = null;
             }
 
             return temporaryFile;

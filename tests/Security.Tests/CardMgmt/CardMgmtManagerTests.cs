@@ -115,6 +115,21 @@ namespace Security.Tests.CardMgmt
         }
 
         [Fact]
+        public void CleanCloseByTheServiceEndsTheSession()
+        {
+            var service = new TestService();
+            fixture.Connect(service);
+            service.Next(MessageNameType.ConnectionVerifiedResp);
+
+            service.Dispose();
+
+            for (var i = 0; i < 50 && fixture.Manager.IsConnected(); i++)
+                Thread.Sleep(100);
+            Assert.False(fixture.Manager.IsConnected());
+            Assert.Equal(ConnectionModeType.NotAuthenticated, Mode());
+        }
+
+        [Fact]
         public void AuthenticatedModeAnswersOnlyRequestsWithoutPin()
         {
             using var service = new TestService(ConnectionModeType.Authenticated);

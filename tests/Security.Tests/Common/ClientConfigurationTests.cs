@@ -18,7 +18,8 @@ namespace Security.Tests.Common
                 Trusted = new List<X509Certificate2> { signer.Certificate2 },
                 MinLengthPin = 4,
                 MaxLengthPin = 8,
-                ClientActiveTimeout = TimeSpan.FromMinutes(30)
+                ClientActiveTimeout = TimeSpan.FromMinutes(30),
+                Created = new DateTime(2026, 12, 25, 10, 30, 0)
             };
             return configuration.CreateSignedToken(new SigningCredentials(new RsaSecurityKey(signer.Rsa), SecurityAlgorithms.RsaSha256));
         }
@@ -32,6 +33,7 @@ namespace Security.Tests.Common
             Assert.Equal(4, configuration.MinLengthPin);
             Assert.Equal(8, configuration.MaxLengthPin);
             Assert.Equal(TimeSpan.FromMinutes(30), configuration.ClientActiveTimeout);
+            Assert.Equal(new DateTime(2026, 12, 25, 10, 30, 0), configuration.Created);
             Assert.Equal(signer.Certificate2.RawData, Assert.Single(configuration.Trusted).RawData);
         }
 

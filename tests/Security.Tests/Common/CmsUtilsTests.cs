@@ -21,6 +21,9 @@ namespace Security.Tests.Common
             Assert.Equal(Data, CmsUtils.VerifyCmsData(signed, signer.Certificate));
             Assert.Equal(Data, CmsUtils.GetCmsDataContent(signed));
             Assert.Throws<CmsException>(() => CmsUtils.VerifyCmsData(signed, new TestCertificate().Certificate));
+
+            var unsigned = new CmsSignedDataGenerator().Generate(new CmsProcessableByteArray(Data), true).GetEncoded();
+            Assert.Throws<CmsException>(() => CmsUtils.VerifyCmsData(unsigned, signer.Certificate));
         }
 
         [Fact]
