@@ -151,10 +151,7 @@ namespace Common.Utils
                 // Pinning stops the garbage collector from moving the array, so no stray copy of
                 // the secret is left behind before it is zeroed.
                 pinnedArray = GCHandle.Alloc(b, GCHandleType.Pinned);
-                fixed (byte* bytes = b)
-                {
-                    Encoding.UTF8.GetBytes(chars, s.Length, bytes, b.Length);
-                }
+                Encoding.UTF8.GetBytes(chars, s.Length, (byte*)pinnedArray.AddrOfPinnedObject(), b.Length);
 
                 return func(b);
             }
@@ -206,10 +203,7 @@ namespace Common.Utils
                 var chars = (char*)ptr.ToPointer();
                 b = new byte[Encoding.UTF8.GetByteCount(chars, s.Length)];
                 pinnedArray = GCHandle.Alloc(b, GCHandleType.Pinned);
-                fixed (byte* bytes = b)
-                {
-                    Encoding.UTF8.GetBytes(chars, s.Length, bytes, b.Length);
-                }
+                Encoding.UTF8.GetBytes(chars, s.Length, (byte*)pinnedArray.AddrOfPinnedObject(), b.Length);
 
                 func(b);
             }

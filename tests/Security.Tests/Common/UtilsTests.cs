@@ -24,6 +24,7 @@ namespace Security.Tests.Common
             Assert.True(StringUtils.IsSecureStringEqual(StringUtils.ToSecureString("1234"), StringUtils.ToSecureString("1234")));
             Assert.False(StringUtils.IsSecureStringEqual(StringUtils.ToSecureString("123"), StringUtils.ToSecureString("12")));
             Assert.False(StringUtils.IsSecureStringEqual(StringUtils.ToSecureString("1234"), null));
+            Assert.True(StringUtils.IsSecureStringEqual(StringUtils.ToSecureString(""), StringUtils.ToSecureString("")));
             Assert.False(StringUtils.IsSecureStringEqual(StringUtils.ToSecureString("1234"), StringUtils.ToSecureString("\u0131234")));
             Assert.True(StringUtils.SecureStringContainsOnly(StringUtils.ToSecureString("0451"), StringUtils.NumericalCharacters));
             Assert.False(StringUtils.SecureStringContainsOnly(StringUtils.ToSecureString("12a"), StringUtils.NumericalCharacters));
