@@ -373,10 +373,9 @@ namespace Common.Utils
             {
                 // Parse
                 var contentInfo = ContentInfo.GetInstance(Asn1Object.FromByteArray(encryptedCmsData));
-                // Despite its name, signedData holds the EnvelopedData parsed from the content.
-                var signedData = EnvelopedData.GetInstance(contentInfo.Content);
+                var envelopedData = EnvelopedData.GetInstance(contentInfo.Content);
 
-                var recipientInfos = signedData.RecipientInfos;
+                var recipientInfos = envelopedData.RecipientInfos;
                 // The split decryption handles exactly one recipient. Two recipients, for example,
                 // throw here and end in the catch, which returns false.
                 if (recipientInfos.Count != 1)
@@ -398,9 +397,9 @@ namespace Common.Utils
                         // The content cipher's parameters are read as an OCTET STRING holding the
                         // CBC IV, which is 16 bytes for AES. A parameter of another ASN.1 type
                         // fails the cast and lands in the catch.
-                        var cipherParameters = (DerOctetString)signedData.EncryptedContentInfo.ContentEncryptionAlgorithm.Parameters;
+                        var cipherParameters = (DerOctetString)envelopedData.EncryptedContentInfo.ContentEncryptionAlgorithm.Parameters;
                         iv = cipherParameters.GetOctets();
-                        encryptedData = signedData.EncryptedContentInfo.EncryptedContent.GetOctets();
+                        encryptedData = envelopedData.EncryptedContentInfo.EncryptedContent.GetOctets();
                         encryptedKey = info.EncryptedKey.GetOctets();
                     }
                     else
