@@ -577,10 +577,8 @@ namespace CardMgmt
                 {
                     // Sends one event per reader, in list order. SendEvent drops each one while
                     // the session is not authenticated.
-                    if (args is DeviceChangeEventArgs)
+                    if (args is DeviceChangeEventArgs deviceEvent)
                     {
-                        DeviceChangeEventArgs deviceEvent = args as DeviceChangeEventArgs;
-                        
                         // These lists only collect names for the summary log line below.
                         List<string> attachedReaders = new List<string>();
                         foreach (string reader in deviceEvent.AttachedReaders)
@@ -608,9 +606,8 @@ namespace CardMgmt
 
                         Log.Debug("Card reader event received (attachedReaders=[{0}], detachedReaders=[{1}])", String.Join(",", attachedReaders), String.Join(",", detachedReaders));
                     }
-                    else if (args is CardStatusEventArgs)
+                    else if (args is CardStatusEventArgs cardEvent)
                     {
-                        CardStatusEventArgs cardEvent = args as CardStatusEventArgs;
                         // Only Present and Empty produce events; any other state is only logged.
                         if (cardEvent.State == PCSC.SCRState.Present)
                         {
@@ -633,9 +630,8 @@ namespace CardMgmt
 
                         Log.Debug("Card event received (readerName={0}, ATR={1})", cardEvent.ReaderName, HexUtils.ToHexString(cardEvent.Atr));
                     }
-                    else if (args is DeviceMonitorExceptionEventArgs)
+                    else if (args is DeviceMonitorExceptionEventArgs monitorErrorEvent)
                     {
-                        DeviceMonitorExceptionEventArgs monitorErrorEvent = args as DeviceMonitorExceptionEventArgs;
                         Log.Error("Device monitor error event received: {0}", monitorErrorEvent.Exception.Message);
                         // The exception text goes into DetailedMessage, while Message holds a
                         // fixed description.
